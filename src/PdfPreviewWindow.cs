@@ -135,6 +135,7 @@ namespace Desktop
 
         private void OnLoadError(object sender, LoadErrorEventArgs e)
         {
+            _loadError = true;
             this.InvokeAsyncIfActive(() =>
             {
                 Logging.Error(string.Format("PdfPreviewWindow.OnLoadError('{0}', {1}, '{2}')", e.FailedUrl, e.ErrorCode, e.ErrorText));

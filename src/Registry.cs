@@ -192,9 +192,9 @@ namespace Desktop
 		{
 			using (RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(key, RegistryKeyPermissionCheck.ReadWriteSubTree))
 			{
-				if (key == null)
+				if (regKey == null)
 				{
-					Logging.Error("Could not open registry key: " + regKey);
+					Logging.Error("Could not open registry key: " + key);
 					return false;
 				}
 				action.Invoke(regKey);

@@ -24,7 +24,7 @@ namespace Desktop
         public bool ShouldOpenWebDialog(string url)
         {
             // The marker is matched anywhere in the URL string, not only as a query key.
-            return Host.IsJaltetraUrl(url) && url.Contains(OpenWebDialogQueryParam);
+            return Host.IsQuipUrl(url) && url.Contains(OpenWebDialogQueryParam);
         }
 
         public void OpenWebDialog(MainWindow mainWindow, IWebBrowser browserControl, string targetUrl, IWindowInfo windowInfo, out IWebBrowser newBrowser)
@@ -69,7 +69,7 @@ namespace Desktop
                 return CefReturnValue.Continue;
             }
 
-            if (Host.IsJaltetraUrl(request.Url))
+            if (Host.IsQuipUrl(request.Url))
             {
                 var builder = new UriBuilder(request.Url);
                 var query = HttpUtility.ParseQueryString(builder.Query);

@@ -1,0 +1,56 @@
+// The program's main thread for the tests: one STA thread that makes ApplicationController.Instance
+// (so its Dispatcher is this thread's) and runs a Windows Forms message loop.
+using System;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Desktop.Tests
+{
+    static class Ui
+    {
+        static readonly Control Loop = Start();
+
+        static Control Start()
+        {
+            Control control = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                control = new Control();
+                control.CreateControl();
+                var unused = ApplicationController.Instance;
+                ready.Set();
+                Application.Run();
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            ready.Wait();
+            return control;
+        }
+
+        public static T Run<T>(Func<T> action)
+        {
+            return (T)Loop.Invoke(action);
+        }
+
+        public static void Run(Action action)
+        {
+            Loop.Invoke(action);
+        }
+
+        // Waits on the test thread, letting the loop run, until the condition holds.
+        public static void WaitFor(Func<bool> condition, int seconds = 10)
+        {
+            var deadline = DateTime.Now.AddSeconds(seconds);
+            while (!Run(condition))
+            {
+                Assert.True(DateTime.Now < deadline, "Timed out");
+                Thread.Sleep(20);
+            }
+        }
+    }
+}
