@@ -13,7 +13,8 @@ namespace Desktop
 
         public string MultiAccountId
         {
-            get { return Settings.Default.MultiAccountId; }
+            // A cleared setting may read back empty.
+            get { return string.IsNullOrEmpty(Settings.Default.MultiAccountId) ? null : Settings.Default.MultiAccountId; }
         }
 
         public List<User> Users
