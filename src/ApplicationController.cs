@@ -104,11 +104,15 @@ namespace Desktop
 
         void ShowWindow(MainWindow window)
         {
+            window.Show();
+        }
+
+        internal void MainWindowOpened(MainWindow window)
+        {
             lock (_windows)
             {
                 _windows.Add(window);
             }
-            window.Show();
         }
 
         List<MainWindow> WindowsOf(string userId)

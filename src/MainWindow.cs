@@ -28,6 +28,7 @@ namespace Desktop
 
         public MainWindow(User user)
         {
+            ApplicationController.Instance.MainWindowOpened(this);
             Text = GetDefaultWindowTitle();
             Icon = Resources.Icon;
             SetupIcon();

@@ -40,7 +40,7 @@ namespace Desktop.Tests
             Assert.NotNull(Win32Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\FileExts\.docx\OpenWithProgids"));
             Assert.Equal(10, Value(Registry.WerPaths[1] + @"\Jaltetra.exe", "DumpCount"));
 
-            Assert.False(ApplicationController.Instance.Start(new[] { "--squirrel-uninstall" }));
+            Assert.False(Ui.Run(() => ApplicationController.Instance.Start(new[] { "--squirrel-uninstall" })));
             Assert.Null(Value(@"Software\Classes\Jaltetra"));
             Assert.Null(Value(@"Software\Classes\Jaltetra-Login"));
         }
