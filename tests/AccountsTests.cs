@@ -8,6 +8,11 @@ namespace Desktop.Tests
         [Fact]
         public void AddAccountReplacesTheSameUserAndClearForgetsAll()
         {
+            Ui.Run(Check);
+        }
+
+        static void Check()
+        {
             Accounts.Instance.Clear();
             Accounts.AddAccount("userA", "old", "f", "ws://a", "ws://n", false, false, "multi1");
             Accounts.AddAccount("userB", "b", "f", "ws://a", "ws://n", true, true, "multi1");

@@ -106,7 +106,7 @@ namespace Desktop.Tests
     class Session : IDisposable
     {
         public readonly LocalServer Server = new LocalServer();
-        public readonly User User;
+        public User User { get; private set; }
         public readonly MainWindow Window;
         public readonly string Web, Api, Cdn, Elements;
 
@@ -119,9 +119,10 @@ namespace Desktop.Tests
             var host = string.Format("web_base_url={0}\napi_base_url={1}\ncdn_base_url={2}\nelements_base_host={3}\n", Web, Api, Cdn, Elements);
             Host.Instance.SaveProto(Convert.ToBase64String(Encoding.UTF8.GetBytes(host)));
             Host.Instance.ProtoHost = new Dictionary<string, string> { { "web_base_url", Web }, { "api_base_url", Api }, { "cdn_base_url", Cdn }, { "elements_base_host", Elements } };
-            User = Accounts.AddAccount("user" + Guid.NewGuid().ToString("N"), "token", "folder", "ws://127.0.0.1:1/ws", "ws://127.0.0.1:1/notify", false, false, null);
+            // Settings are written on the main thread, as the program does.
             Window = Ui.Run(() =>
             {
+                User = Accounts.AddAccount("user" + Guid.NewGuid().ToString("N"), "token", "folder", "ws://127.0.0.1:1/ws", "ws://127.0.0.1:1/notify", false, false, null);
                 var window = new MainWindow(signedIn ? User : null);
                 window.Show();
                 return window;

@@ -7,11 +7,25 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    sealed class ModuleInitializerAttribute : Attribute { }
+}
+
 namespace Desktop.Tests
 {
     static class Ui
     {
-        static readonly Control Loop = Start();
+        static Control Loop;
+
+        // Before any test: ApplicationController.Instance, and so its Dispatcher, must be made on
+        // this thread, whatever the test touches first.
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Initialize()
+        {
+            Loop = Start();
+        }
 
         static Control Start()
         {
