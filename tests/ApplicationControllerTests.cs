@@ -1,0 +1,82 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using CefSharp;
+using Desktop.Properties;
+using Xunit;
+
+namespace Desktop.Tests
+{
+    public class ApplicationControllerTests
+    {
+        [Fact]
+        public void OpenWindowsAreSavedAndOpenedAgainByTheNextStart()
+        {
+            using (var session = new Session())
+            {
+                var first = session.Window;
+                var syncer = first.Syncer;
+                Ui.Run(() =>
+                {
+                    first.Location = new Point(40, 50);
+                    first.Size = new Size(800, 600);
+                    var second = new MainWindow(session.User);
+                    second.Show();
+                    second.Close();
+                });
+                var saved = Settings.Default.WindowState.OpenWindows.Single();
+                Assert.Equal(session.User.UserId, saved.UserId);
+                Assert.Equal(new Point(40, 50), saved.Location);
+                Assert.Equal(new Size(800, 600), saved.Size);
+
+                Assert.True(Ui.Run(() => ApplicationController.Instance.Start(new string[0])));
+                var restored = Ui.Run(() => Application.OpenForms.OfType<MainWindow>().Single(w => w != first));
+                Assert.Same(syncer, restored.Syncer);
+                Assert.Equal(new Rectangle(40, 50, 800, 600), Ui.Run(() => restored.Bounds));
+
+                // The user's last window closing sends the syncer to the background.
+                Ui.Run(() => first.Close());
+                Assert.True(syncer.Active);
+                Ui.Run(() => restored.Close());
+                Assert.False(syncer.Active);
+            }
+        }
+
+        [Fact]
+        public void SigningOutForgetsTheUsersAndTheirData()
+        {
+            using (var session = new Session(signedIn: false))
+            {
+                var signedIn = Ui.Run(() =>
+                {
+                    var window = new MainWindow(session.User);
+                    window.Show();
+                    return window;
+                });
+                var syncer = signedIn.Syncer;
+                var data = Path.Combine(Build.GetBaseDataPath(), session.User.UserId);
+                Assert.True(Directory.Exists(data));
+                Ui.WaitFor(() =>
+                {
+                    var cookies = new CookieCounter();
+                    Cef.GetGlobalCookieManager().VisitAllCookies(cookies);
+                    return cookies.Count > 0;
+                });
+
+                Ui.Run(() => ApplicationController.Instance.DoSignOut(true, true));
+                Assert.True(signedIn.IsDisposed);
+                Assert.Null(syncer.WebSocket);
+                Assert.Empty(Accounts.Instance.Users);
+                Assert.Null(Host.HostData);
+                Assert.False(Directory.Exists(data));
+                var counter = new CookieCounter();
+                Cef.GetGlobalCookieManager().VisitAllCookies(counter);
+                Assert.Equal(0, counter.Count);
+                // A signed-out window for the next login.
+                Assert.Equal(2, Ui.Run(() => Application.OpenForms.OfType<MainWindow>().Count(w => w.Syncer == null)));
+            }
+        }
+    }
+}
