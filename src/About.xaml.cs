@@ -11,6 +11,8 @@ namespace Desktop {
       this.Title = Localization._("About Quip");
       this.Version.Text = Localization.Format(Localization._("Version %(version)s"), new { version = Build.GetVersion() });
       this.Copyright.Text = Localization.Format(Localization._("Copyright © %(year)s Quip Inc. All rights reserved."), new { year = DateTime.Now.Year });
+      // The third-party components and their licences, shipped beside the exe.
+      this.AcknowledgementsLink.NavigateUri = new Uri(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Acknowledgements.txt"));
       // Setting the native owner keeps this WPF dialog above its Windows Forms owner.
       new System.Windows.Interop.WindowInteropHelper(this).Owner = owner.Handle;
     }
