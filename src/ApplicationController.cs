@@ -83,7 +83,7 @@ namespace Desktop
                 var window = new MainWindow(user) { StartPosition = FormStartPosition.Manual, Location = entry.Location, Size = entry.Size };
                 window.WindowState = entry.State != FormWindowState.Minimized ? entry.State
                     : entry.RestoreToMaximized ? FormWindowState.Maximized : FormWindowState.Normal;
-                ShowWindow(window);
+                window.Show();
             }
             if (_windows.Count == 0)
             {
@@ -99,12 +99,7 @@ namespace Desktop
         // A window for the first account, else a signed-out one.
         void OpenWindow()
         {
-            ShowWindow(new MainWindow(Accounts.Instance.Users.FirstOrDefault()));
-        }
-
-        void ShowWindow(MainWindow window)
-        {
-            window.Show();
+            new MainWindow(Accounts.Instance.Users.FirstOrDefault()).Show();
         }
 
         internal void MainWindowOpened(MainWindow window)
@@ -174,7 +169,7 @@ namespace Desktop
             }
             if (showLogin)
             {
-                ShowWindow(new MainWindow(null));
+                new MainWindow(null).Show();
             }
         }
 

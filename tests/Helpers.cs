@@ -75,6 +75,8 @@ namespace Desktop.Tests
             }
             var body = Encoding.UTF8.GetBytes("ok");
             context.Response.StatusCode = url.Contains("missing") ? 404 : 200;
+            // No idle connections are left to close while a later test runs.
+            context.Response.KeepAlive = false;
             context.Response.Headers.Add("Set-Cookie", "session=1; Path=/");
             context.Response.OutputStream.Write(body, 0, body.Length);
             context.Response.Close();
