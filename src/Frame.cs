@@ -137,7 +137,7 @@ namespace Desktop
 			var adjustedBounds = new Rectangle(
 				bounds.Left + padding.Left,
 				bounds.Top + padding.Top,
-				bounds.Width - padding.Horizontal,
+				bounds.Width + padding.Horizontal,
 				bounds.Height - padding.Vertical);
 			var font = formStyle.TitleFont;
 			using (var stringFormat = NewStringFormat())

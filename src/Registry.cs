@@ -192,9 +192,9 @@ namespace Desktop
 		{
 			using (RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(key, RegistryKeyPermissionCheck.ReadWriteSubTree))
 			{
-				if (regKey == null)
+				if (key == null)
 				{
-					Logging.Error("Could not open registry key: " + key);
+					Logging.Error("Could not open registry key: " + regKey);
 					return false;
 				}
 				action.Invoke(regKey);
