@@ -18,7 +18,6 @@ namespace Desktop.Tests
             Accounts.AddAccount("userB", "b", "f", "ws://a", "ws://n", true, true, "multi1");
             var user = Accounts.AddAccount("userA", "new", "f", "ws://a", "ws://n", false, false, "multi2");
 
-            Properties.Settings.Default.Reload();
             Assert.Equal(new[] { "userA", "userB" }, Accounts.Instance.Users.Select(u => u.UserId));
             Assert.Equal("new", Accounts.Instance.Users[0].AuthToken);
             Assert.Equal("new", user.AuthToken);
@@ -26,7 +25,6 @@ namespace Desktop.Tests
             Assert.Equal("multi2", Accounts.Instance.MultiAccountId);
 
             Accounts.Instance.Clear();
-            Properties.Settings.Default.Reload();
             Assert.Empty(Accounts.Instance.Users);
             Assert.Null(Accounts.Instance.MultiAccountId);
         }
