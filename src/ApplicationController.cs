@@ -112,10 +112,7 @@ namespace Desktop
 
         List<MainWindow> WindowsOf(string userId)
         {
-            lock (_windows)
-            {
-                return _windows.Where(w => w.Syncer != null && w.Syncer.User.UserId == userId).ToList();
-            }
+            return SignedInWindows().Where(w => w.Syncer.User.UserId == userId).ToList();
         }
 
         // The user's Syncer, made and initialized on first use; null when it cannot be initialized.

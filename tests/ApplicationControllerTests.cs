@@ -3,7 +3,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using CefSharp;
 using Desktop.Properties;
 using Xunit;
 
@@ -58,12 +57,7 @@ namespace Desktop.Tests
                 var syncer = signedIn.Syncer;
                 var data = Path.Combine(Build.GetBaseDataPath(), session.User.UserId);
                 Assert.True(Directory.Exists(data));
-                Ui.WaitFor(() =>
-                {
-                    var cookies = new CookieCounter();
-                    Cef.GetGlobalCookieManager().VisitAllCookies(cookies);
-                    return cookies.Count > 0;
-                });
+                Ui.WaitFor(() => CookieCounter.Browsers() > 0);
 
                 Ui.Run(() => ApplicationController.Instance.DoSignOut(true, true));
                 Assert.True(signedIn.IsDisposed);
@@ -71,9 +65,7 @@ namespace Desktop.Tests
                 Assert.Empty(Accounts.Instance.Users);
                 Assert.Null(Host.HostData);
                 Assert.False(Directory.Exists(data));
-                var counter = new CookieCounter();
-                Cef.GetGlobalCookieManager().VisitAllCookies(counter);
-                Assert.Equal(0, counter.Count);
+                Assert.Equal(0, CookieCounter.Browsers());
                 // A signed-out window for the next login.
                 Assert.Equal(2, Ui.Run(() => Application.OpenForms.OfType<MainWindow>().Count(w => w.Syncer == null)));
             }

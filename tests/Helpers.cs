@@ -186,6 +186,14 @@ namespace Desktop.Tests
     class CookieCounter : ICookieVisitor
     {
         public int Count;
+
+        // The cookies the browser holds now.
+        public static int Browsers()
+        {
+            var counter = new CookieCounter();
+            Cef.GetGlobalCookieManager().VisitAllCookies(counter);
+            return counter.Count;
+        }
         public bool Visit(CefSharp.Cookie cookie, int count, int total, ref bool deleteCookie) { Count++; return true; }
         public void Dispose() { }
     }

@@ -57,12 +57,7 @@ namespace Desktop.Tests
                 // RequestHandler turns the web app's address into the desktop login page, which the
                 // browser then fetches with the cookie it sets.
                 session.Server.WaitForRequest("/account/desktop-login");
-                Ui.WaitFor(() =>
-                {
-                    var cookies = new CookieCounter();
-                    Cef.GetGlobalCookieManager().VisitAllCookies(cookies);
-                    return cookies.Count > 0;
-                });
+                Ui.WaitFor(() => CookieCounter.Browsers() > 0);
             }
         }
 

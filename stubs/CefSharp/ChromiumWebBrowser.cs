@@ -116,7 +116,6 @@ namespace CefSharp.WinForms
                         return;
                     }
                     request = new Request(response.RedirectUrl);
-                    frame.Url = request.Url;
                 }
                 throw new WebException("Too many redirects");
             }

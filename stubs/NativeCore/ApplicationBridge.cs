@@ -93,15 +93,16 @@ namespace Desktop
 
         public Tuple<string, string> GetElementFrame(Dictionary<string, string> args)
         {
-            Func<string, string> arg = key => WebUtility.HtmlEncode(args.ContainsKey(key) ? args[key] ?? "" : "");
+            Func<string, string> value = key => args.ContainsKey(key) ? args[key] ?? "" : "";
+            Func<string, string> arg = key => WebUtility.HtmlEncode(value(key));
             var html = string.Format(
                 "<!DOCTYPE html><html lang=\"{0}\"><head><meta charset=\"utf-8\"><base href=\"{1}/\">" +
                 "<link rel=\"stylesheet\" href=\"{2}\"><script src=\"{3}\"></script><script src=\"{4}\"></script></head>" +
                 "<body data-frame-type=\"{5}\" data-element-config-id=\"{6}\" data-dev-base-href=\"{7}\" data-cdn-base-url=\"{8}\"></body></html>",
                 arg("language"), arg("base_href"), arg("elements_css_url"), arg("elements_js_url"), arg("elements_ancillary_js_url"),
                 arg("frame_type"), arg("element_config_id"), arg("dev_base_href"), arg("cdn_base_url"));
-            var images = (args.ContainsKey("img_src") ? args["img_src"] ?? "" : "").Replace(',', ' ');
-            var extra = args.ContainsKey("extra_domains") ? args["extra_domains"] ?? "" : "";
+            var images = value("img_src").Replace(',', ' ');
+            var extra = value("extra_domains");
             var policy = string.Format("default-src 'self' {0}; img-src 'self' data: blob: {1} {0}; style-src 'self' 'unsafe-inline' {0}; script-src 'self' {0}",
                 extra, images).Replace("  ", " ");
             return Tuple.Create(html, policy);
