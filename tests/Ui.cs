@@ -24,6 +24,10 @@ namespace Desktop.Tests
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Initialize()
         {
+            // Mono closes its network-change socket when the last handler goes, and closes the
+            // same descriptor again later, by then some other file's (the settings' file, as
+            // seen). Each Syncer adds and removes a handler; one kept here keeps the socket open.
+            System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged += (sender, e) => { };
             Loop = Start();
         }
 
