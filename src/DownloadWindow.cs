@@ -73,9 +73,10 @@ namespace Desktop
             }
             catch (WebException exception)
             {
+                var owner = Owner;
                 Close();
                 Logging.Error("BLOB Downloading " + _url + " failed: " + exception.Message);
-                Dialogs.ShowDownloadError(this);
+                Dialogs.ShowDownloadError(owner);
             }
         }
         private void DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
@@ -93,7 +94,9 @@ namespace Desktop
                 return;
 
             // The window closes on every outcome, before cancel, error or save is handled; a
-            // cancelled download saves nothing.
+            // cancelled download saves nothing. Closing disposes it, so the dialogs that follow are
+            // owned by the window that opened it.
+            var owner = Owner;
             Close();
 
             if (e.Cancelled)
@@ -102,7 +105,7 @@ namespace Desktop
             if (e.Error != null)
             {
                 Logging.Error("BLOB Downloading " + _url + " failed: " + e.Error);
-                Dialogs.ShowDownloadError(this);
+                Dialogs.ShowDownloadError(owner);
                 return;
             }
 
@@ -122,12 +125,12 @@ namespace Desktop
                 saveDlg.Filter = filter;
                 saveDlg.FileName = _fileName;
                 saveDlg.InitialDirectory = IoUtils.GetLastUserChosenDirectory();
-                if (saveDlg.ShowDialog(this) == DialogResult.OK)
+                if (saveDlg.ShowDialog(owner) == DialogResult.OK)
                 {
                     // Save what the user chose for next time
                     IoUtils.SetLastUserChosenDirectory(Path.GetDirectoryName(saveDlg.FileName));
                     // e.Result holds the whole download as one byte array.
-                    Dialogs.SaveFile(this, saveDlg, e.Result);
+                    Dialogs.SaveFile(owner, saveDlg, e.Result);
                 }
             }
         }

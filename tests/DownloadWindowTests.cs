@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using CefSharp;
@@ -21,7 +23,7 @@ namespace Desktop.Tests
         }
 
         [Fact]
-        public void SendsTheHeadersAndCancelSavesNothing()
+        public void SendsTheHeadersThenSavesTheFileOrShowsTheError()
         {
             using (var session = new Session(signedIn: false))
             {
@@ -41,6 +43,57 @@ namespace Desktop.Tests
                     Ui.Run(() => window.Controls.OfType<Button>().Single().PerformClick());
                     Ui.WaitFor(() => window.IsDisposed);
                 }
+
+                // A finished download is offered for saving under its name, where the user last saved.
+                var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(folder);
+                Ui.Run(() => IoUtils.SetLastUserChosenDirectory(folder));
+                var offered = false;
+                Download(session, session.Web + "/file", "Save As", dialog =>
+                {
+                    offered = dialog.Controls.OfType<ComboBox>().Any(box => box.Text == "Report.PDF");
+                    dialog.AcceptButton.PerformClick();
+                });
+                Assert.True(offered);
+                var saved = Path.Combine(folder, "Report.PDF");
+                Ui.WaitFor(() => File.Exists(saved));
+                Assert.Equal("ok", File.ReadAllText(saved));
+                Directory.Delete(folder, true);
+
+                Download(session, session.Web + "/missing", "Download Error", dialog => dialog.Close());
+            }
+        }
+
+        // Shows a download from the window, as MainWindow.DownloadFileUri does, and answers the
+        // dialog with this title once it shows. Its modal loop runs on the main thread, where a
+        // timer's ticks still arrive.
+        static void Download(Session session, string url, string title, Action<Form> answer)
+        {
+            var answered = false;
+            var timer = Ui.Run(() =>
+            {
+                var ticks = new Timer { Interval = 20 };
+                ticks.Tick += (sender, e) =>
+                {
+                    var dialog = Application.OpenForms.OfType<Form>().FirstOrDefault(f => f.Modal && f.Text == title);
+                    if (dialog != null)
+                    {
+                        ticks.Stop();
+                        answer(dialog);
+                        answered = true;
+                    }
+                };
+                ticks.Start();
+                new DownloadWindow(session.User, "42", url, "Report.PDF").Show(session.Window);
+                return ticks;
+            });
+            try
+            {
+                Ui.WaitFor(() => answered);
+            }
+            finally
+            {
+                Ui.Run(() => timer.Dispose());
             }
         }
     }
