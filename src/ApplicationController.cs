@@ -91,7 +91,10 @@ namespace Desktop
             }
             if (args.Length > 0 && Urls.IsLoginCompleteUrl(args[0]))
             {
-                _windows[0].LoadUrl(args[0]);
+                // A signed-in window's browse whitelist would block the login: a signed-out one takes it.
+                var window = _windows.FirstOrDefault(w => w.Syncer == null) ?? new MainWindow(null);
+                window.Show();
+                window.LoadUrl(args[0]);
             }
             return true;
         }

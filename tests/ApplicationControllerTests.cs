@@ -2,7 +2,9 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
+using CefSharp.WinForms;
 using Desktop.Properties;
 using Xunit;
 
@@ -30,10 +32,16 @@ namespace Desktop.Tests
                 Assert.Equal(new Point(40, 50), saved.Location);
                 Assert.Equal(new Size(800, 600), saved.Size);
 
-                Assert.True(Ui.Run(() => ApplicationController.Instance.Start(new string[0])));
-                var restored = Ui.Run(() => Application.OpenForms.OfType<MainWindow>().Single(w => w != first));
+                // A login given at start goes to a signed-out window, whose browser does not block it.
+                var login = session.Web + "/account/desktop-login/complete?user_id=u";
+                Assert.True(Ui.Run(() => ApplicationController.Instance.Start(new[] { login })));
+                var restored = Ui.Run(() => Application.OpenForms.OfType<MainWindow>().Single(w => w != first && w.Syncer != null));
                 Assert.Same(syncer, restored.Syncer);
                 Assert.Equal(new Rectangle(40, 50, 800, 600), Ui.Run(() => restored.Bounds));
+                var browser = Ui.Run(() => Application.OpenForms.OfType<MainWindow>().Single(w => w.Syncer == null)
+                    .Controls.OfType<ChromiumWebBrowser>().Single());
+                Assert.Equal(login, browser.Address);
+                Assert.False(Task.Run(() => browser.RequestHandler.OnBeforeBrowse(browser, null, null, new FakeRequest(login), false)).Result);
 
                 // The user's last window closing sends the syncer to the background.
                 Ui.Run(() => first.Close());
