@@ -86,7 +86,8 @@ namespace Desktop
 			if (!this.Visible)
 				return;
 			if (paintBackground)
-				g.FillRectangle(new SolidBrush(active ? CustomForm.ColorTitleBar : CustomForm.ColorBorderInactive), this.Bounds);
+				using (var brush = new SolidBrush(active ? CustomForm.ColorTitleBar : CustomForm.ColorBorderInactive))
+					g.FillRectangle(brush, this.Bounds);
 			if (Enabled)
 			{
 				switch (this.State)
@@ -112,7 +113,8 @@ namespace Desktop
 
 		private void DrawButton(Graphics g, FormStyle formStyle, Rectangle bounds, FormButtonStyle style, State state)
 		{
-			g.FillRectangle(new SolidBrush(state.Background), bounds);
+			using (var brush = new SolidBrush(state.Background))
+				g.FillRectangle(brush, bounds);
 
 			// Stops before text or image layout when the bounds are empty, since the image choice
 			// divides by the height.
@@ -137,7 +139,7 @@ namespace Desktop
 			var adjustedBounds = new Rectangle(
 				bounds.Left + padding.Left,
 				bounds.Top + padding.Top,
-				bounds.Width + padding.Horizontal,
+				bounds.Width - padding.Horizontal,
 				bounds.Height - padding.Vertical);
 			var font = formStyle.TitleFont;
 			using (var stringFormat = NewStringFormat())

@@ -78,9 +78,10 @@ namespace Desktop
         {
             get
             {
-                if (Host.Instance.ProtoHost != null) 
+                var protoHost = Host.Instance.ProtoHost;
+                if (protoHost != null) 
                 {
-                    return String.Join(";", Host.Instance.ProtoHost);
+                    return String.Join(";", protoHost);
                 }
                 return "Not Available";
             }

@@ -3,7 +3,7 @@
  * events. Once the browser reports it is initialized, LoadContent runs on the UI thread and
  * downloads the PDF through the shared BlobDownloader. On success it points the browser at the
  * local file, behind a PdfPreviewRequestHandler. Closing the form disposes the browser and clears
- * Syncer, which stops LoadContent.
+ * Syncer, which stops LoadContent and the completion of a download it started.
  */
 using System;
 using System.Threading.Tasks;
@@ -97,9 +97,13 @@ namespace Desktop
             loading.Visible = true;
 
             // A null path means the download failed: an error dialog is shown and nothing is
-            // loaded.
+            // loaded. A window closed meanwhile (Syncer cleared) is left alone.
             Downloader.Delegate completion = (url, pdfPath) =>
             {
+                if (Syncer == null)
+                {
+                    return;
+                }
                 loading.Visible = false;
                 if (pdfPath == null)
                 {

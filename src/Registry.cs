@@ -214,7 +214,11 @@ namespace Desktop
 			var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 			var appDir = Path.Combine(localAppData, "Jaltetra");
 
-			// Throws if the Jaltetra folder is missing, and UpdateRegistry's catch logs it.
+			// No installed application folder means no installed build.
+			if (!Directory.Exists(appDir))
+			{
+				return null;
+			}
 			var appDirs = Directory.GetDirectories(appDir, "app-*");
 
 			// Takes the folder with the highest build number; with no app-* folders the result is

@@ -101,8 +101,8 @@ namespace Desktop
                 return CefReturnValue.Cancel;
             }
 
-            // Intercept login markers.
-            if (Urls.IsLoginCompleteUrl(request.Url))
+            // Intercept login markers on the service's own URLs.
+            if (Urls.IsLoginCompleteUrl(request.Url) && Host.IsQuipUrl(request.Url))
             {
                 var uri = new Uri(request.Url);
                 var parameters = HttpUtility.ParseQueryString(uri.Query);
@@ -210,7 +210,7 @@ namespace Desktop
                 else
                 {
                     // Allow navigation to payment authorization page for monetization flows.
-                    if (request.Url.StartsWith("https://checkout.stripe.com"))
+                    if (uri.Scheme == "https" && uri.Host == "checkout.stripe.com")
                     {
                         return false;
                     }
@@ -224,7 +224,7 @@ namespace Desktop
                     // Allow navigation to other development origins when enabled.
                     if (uri.Host == Host.LocalBaseUrl || uri.Host.EndsWith("." + Host.LocalBaseUrl) ||
                         // Accept login requests
-                        request.Url.StartsWith("https://desktop-staging.app.example"))
+                        (uri.Scheme == "https" && uri.Host == "desktop-staging.app.example"))
                     {
                         return false;
                     }

@@ -274,6 +274,9 @@ namespace Desktop
             NotificationDelegate = null;
             ToJsMessageDelegate = null;
             SignOutDelegate = null;
+            UpdateLinkedAccountDelegate = null;
+            UpdateUnsavedChangesDelegate = null;
+            WarnDatabaseWriteErrorDelegate = null;
 
             WebSocket.Disconnect();
             _notifyWebsocket.Disconnect();

@@ -42,10 +42,19 @@ namespace Desktop
             browser.Invoke(new Action(() => {
                 newBrowserRef = new ChromiumWebBrowser(targetUrl, null) { RequestHandler = new WebDialogRequestHandler(mainWindow) };
                 newBrowserRef.SetAsPopup();
+                // Raised on a browser thread: the box is shown on the opener's UI thread. An aborted
+                // load is no error.
                 newBrowserRef.LoadError += delegate (object sender, LoadErrorEventArgs e)
                 {
-                    var message = Localization._("We encountered an unexpected error. There may be a problem with your network connection, or there may be a temporary error with the service.");
-                    var result = System.Windows.Forms.MessageBox.Show(browser.FindForm(), message, Localization._("Service Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    if (e.ErrorCode == CefErrorCode.Aborted)
+                    {
+                        return;
+                    }
+                    browser.BeginInvoke(new MethodInvoker(() =>
+                    {
+                        var message = Localization._("We encountered an unexpected error. There may be a problem with your network connection, or there may be a temporary error with the service.");
+                        var result = System.Windows.Forms.MessageBox.Show(browser.FindForm(), message, Localization._("Service Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    }));
                 };
                 newBrowserRef.Size = new System.Drawing.Size(width, height);
             }));

@@ -65,36 +65,10 @@ namespace Desktop.Tests
         }
 
         // Shows a download from the window, as MainWindow.DownloadFileUri does, and answers the
-        // dialog with this title once it shows. Its modal loop runs on the main thread, where a
-        // timer's ticks still arrive.
+        // dialog with this title once it shows.
         static void Download(Session session, string url, string title, Action<Form> answer)
         {
-            var answered = false;
-            var timer = Ui.Run(() =>
-            {
-                var ticks = new Timer { Interval = 20 };
-                ticks.Tick += (sender, e) =>
-                {
-                    var dialog = Application.OpenForms.OfType<Form>().FirstOrDefault(f => f.Modal && f.Text == title);
-                    if (dialog != null)
-                    {
-                        ticks.Stop();
-                        answer(dialog);
-                        answered = true;
-                    }
-                };
-                ticks.Start();
-                new DownloadWindow(session.User, "42", url, "Report.PDF").Show(session.Window);
-                return ticks;
-            });
-            try
-            {
-                Ui.WaitFor(() => answered);
-            }
-            finally
-            {
-                Ui.Run(() => timer.Dispose());
-            }
+            Ui.Answer(title, answer, () => new DownloadWindow(session.User, "42", url, "Report.PDF").Show(session.Window));
         }
     }
 

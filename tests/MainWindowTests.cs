@@ -85,6 +85,9 @@ namespace Desktop.Tests
             var known = _session.Web + "/account/login?desktop_user_id=1";
             Assert.Equal(known, BeforeResourceLoad(known).Url);
             Assert.Equal(_session.Web + "/doc", BeforeResourceLoad(_session.Web + "/doc").Url);
+            // A login marker on another host signs no one in.
+            var foreign = "https://elsewhere.example/account/desktop-login/complete?user_id=u&oauth_token=t&desktop_folder_id=f&websocket_url=w&notify_websocket_url=n&host=h";
+            Assert.Equal(foreign, BeforeResourceLoad(foreign).Url);
         }
 
         [Fact]
@@ -93,6 +96,8 @@ namespace Desktop.Tests
             Assert.False(BeforeBrowse(new Uri(Localization.GetHtmlPath()).AbsoluteUri));
             Assert.True(BeforeBrowse("file:///etc/passwd"));
             Assert.False(BeforeBrowse("https://checkout.stripe.com/pay"));
+            Assert.True(BeforeBrowse("https://checkout.stripe.com.elsewhere.example/pay"));
+            Assert.True(BeforeBrowse("https://desktop-staging.app.example.elsewhere.example/"));
             Assert.False(BeforeBrowse("http://dev.local.example:10000/"));
             Assert.False(BeforeBrowse("http://" + _session.Elements + "/x/element/view-frame"));
             var inside = new FakeFrame { Url = "http://" + _session.Elements + "/x/element/controller-frame", Parent = new FakeFrame { IsMain = true } };
@@ -129,6 +134,15 @@ namespace Desktop.Tests
             dialog.RequestHandler.OnBeforeResourceLoad(dialog, null, null, request, new FakeCallback());
             Assert.Equal("Bearer token", request.Headers["Authorization"]);
             Assert.False(dialog.RequestHandler.OnBeforeBrowse(dialog, null, null, new FakeRequest("https://elsewhere.example/"), false));
+
+            // A load error, raised off the main thread, shows its box on the main thread.
+            var onMainThread = false;
+            Ui.Answer("Service Error", box => { onMainThread = !box.InvokeRequired; box.Close(); }, () =>
+            {
+                var unused = dialog.Handle;
+                dialog.Load(new Uri(System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".html")).AbsoluteUri);
+            });
+            Assert.True(onMainThread);
 
             Assert.False(WebDialogManager.Instance.ShouldOpenWebDialog(_session.Web + "/settings"));
             Assert.False(WebDialogManager.Instance.ShouldOpenWebDialog("https://elsewhere.example/?_open_web_dialog_on_windows=1"));

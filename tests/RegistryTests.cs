@@ -18,6 +18,10 @@ namespace Desktop.Tests
         [Fact]
         public void RegistersTheNewestBuildAndUninstallRemovesIt()
         {
+            // Without an installed build the login protocol runs this exe.
+            Registry.UpdateRegistry();
+            Assert.Equal(string.Format("\"{0}\" \"%1\"", typeof(Registry).Assembly.Location), Value(@"Software\Classes\Jaltetra-Login\shell\open\command"));
+
             var appDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Jaltetra");
             Directory.CreateDirectory(Path.Combine(appDir, "app-1.2.3"));
             Directory.CreateDirectory(Path.Combine(appDir, "app-1.10.0"));

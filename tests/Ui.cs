@@ -1,6 +1,7 @@
 // The program's main thread for the tests: one STA thread that makes ApplicationController.Instance
 // (so its Dispatcher is this thread's) and runs a Windows Forms message loop.
 using System;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -58,6 +59,38 @@ namespace Desktop.Tests
         public static void Run(Action action)
         {
             Loop.Invoke(action);
+        }
+
+        // Runs show on the main thread, then answers the modal dialog with this title once it
+        // shows. Its modal loop runs on the main thread, where a timer's ticks still arrive.
+        public static void Answer(string title, Action<Form> answer, Action show)
+        {
+            var answered = false;
+            var timer = Run(() =>
+            {
+                var ticks = new System.Windows.Forms.Timer { Interval = 20 };
+                ticks.Tick += (sender, e) =>
+                {
+                    var dialog = Application.OpenForms.OfType<Form>().FirstOrDefault(f => f.Modal && f.Text == title);
+                    if (dialog != null)
+                    {
+                        ticks.Stop();
+                        answer(dialog);
+                        answered = true;
+                    }
+                };
+                ticks.Start();
+                show();
+                return ticks;
+            });
+            try
+            {
+                WaitFor(() => answered);
+            }
+            finally
+            {
+                Run(() => timer.Dispose());
+            }
         }
 
         // Waits on the test thread, letting the loop run, until the condition holds.
