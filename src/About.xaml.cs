@@ -20,10 +20,10 @@ namespace Desktop {
     private void Hyperlink_OnRequestNavigate(object sender, RequestNavigateEventArgs e) {
       // OpenLink takes an IWin32Window, so this dialog's own handle is wrapped in a NativeWindow,
       // released again once the link is open.
-      System.Windows.Forms.IWin32Window relativeWindow = new NativeWindow();
-      ((NativeWindow)relativeWindow).AssignHandle(new System.Windows.Interop.WindowInteropHelper(this).Handle);
+      var relativeWindow = new NativeWindow();
+      relativeWindow.AssignHandle(new System.Windows.Interop.WindowInteropHelper(this).Handle);
       IoUtils.OpenLink(relativeWindow, e.Uri.ToString());
-      ((NativeWindow)relativeWindow).ReleaseHandle();
+      relativeWindow.ReleaseHandle();
     }
   }
 }

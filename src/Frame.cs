@@ -164,7 +164,7 @@ namespace Desktop
 			// Uses the 2x image when the 1x image is under 0.38 of the button height. A 16 px icon
 			// in a 48 px button gives 0.33 and uses 2x; in a 32 px button it gives 0.5 and keeps
 			// 1x. Images set on the state override the style's.
-			var image = ((float)image1x.Height / (float)bounds.Height) < 0.38 ? image2x : image1x;
+			var image = ((float)image1x.Height / bounds.Height) < 0.38 ? image2x : image1x;
 
 			using (var imageAttributes = new System.Drawing.Imaging.ImageAttributes())
 			{

@@ -58,8 +58,7 @@ namespace Desktop
                             using(var stream = new MemoryStream(data))
                             {
                                 var value = (string) serializer.Deserialize(stream);
-                                var hostData = Convert.FromBase64String(value);
-                                return hostData;
+                                return Convert.FromBase64String(value);
                             }
                         }
                         return null;

@@ -70,7 +70,7 @@ namespace Desktop
         /// </summary>
         private void WebViewInitialized(object sender, IsBrowserInitializedChangedEventArgs e)
         {
-            InvokeAsyncIfActive((Action)(() =>
+            InvokeAsyncIfActive(() =>
             {
                 OnWebViewInitialized(_webView);
                 if (this._webView.IsBrowserInitialized)
@@ -81,7 +81,7 @@ namespace Desktop
                 {
                     Logging.Warn("WebViewInitialized received, but view is still not initialized");
                 }
-            }));
+            });
         }
 
         private void LoadContent()
@@ -128,12 +128,12 @@ namespace Desktop
         {
             await Task.Run(() =>
             {
-                InvokeAsyncIfActive((Action)(() =>
+                InvokeAsyncIfActive(() =>
                 {
                     var title = GetDefaultWindowTitle();
                     var subtitle = string.IsNullOrEmpty(_fileName) ? "" : _fileName;
                     Text = string.IsNullOrEmpty(subtitle) ? title : string.Format("{0} - {1}", title, subtitle);
-                }));
+                });
             });
         }
 

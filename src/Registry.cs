@@ -105,8 +105,7 @@ namespace Desktop
 			// Add a command for the jaltetra protocol. The actual executable will parse further command
 			// line arguments to figure out the most up-to-date version of itself and run that to maintain
 			// Chrome toolbar configuration across updates.
-			string key = null;
-			key = string.Format(@"Software\Classes\{0}", progId);
+			var key = string.Format(@"Software\Classes\{0}", progId);
 			EditKey(key, (regKey) =>
 				{
 					// The default value is the display name; the empty "URL Protocol" value is

@@ -35,8 +35,6 @@ namespace Desktop
             // back to 600 and a missing height to 800.
             var width = windowInfo.Width == int.MinValue? 600: windowInfo.Width;
             var height = windowInfo.Height == int.MinValue? 800: windowInfo.Height;
-            var x = mainWindow.Location.X + (mainWindow.Width / 2) - (width / 2);
-            var y = mainWindow.Location.Y + (mainWindow.Height / 2) - (height / 2);
             // The control is created on the opener's UI thread. Invoke is synchronous, so
             // newBrowserRef is already set when it is copied to the out parameter.
             browser.Invoke(new Action(() => {
@@ -53,7 +51,7 @@ namespace Desktop
                     browser.BeginInvoke(new MethodInvoker(() =>
                     {
                         var message = Localization._("We encountered an unexpected error. There may be a problem with your network connection, or there may be a temporary error with the service.");
-                        var result = System.Windows.Forms.MessageBox.Show(browser.FindForm(), message, Localization._("Service Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        System.Windows.Forms.MessageBox.Show(browser.FindForm(), message, Localization._("Service Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }));
                 };
                 newBrowserRef.Size = new System.Drawing.Size(width, height);
