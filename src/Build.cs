@@ -66,11 +66,11 @@ namespace Desktop
             {
                 // Used to collect serial number, but causes WMI query that lags startup by
                 // two seconds or more, and we don't need the serial number.
-                var sStSearcher = new ManagementClass("Win32_ComputerSystem");
-                var instances = sStSearcher.GetInstances();
+                var computerSystem = new ManagementClass("Win32_ComputerSystem");
+                var instances = computerSystem.GetInstances();
                 if (instances.Count > 0)
                 {
-                    foreach (var queryObj in sStSearcher.GetInstances())
+                    foreach (var queryObj in computerSystem.GetInstances())
                     {
                         foreach (var property in properties)
                         {

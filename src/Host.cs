@@ -130,7 +130,7 @@ namespace Desktop
             return Properties.Settings.Default.UseLocalServer;
         }
 
-        static HostType SettingsSeverType 
+        static HostType SettingsServerType 
         {
             get
             {
@@ -145,7 +145,7 @@ namespace Desktop
             }
         }
 
-        static HostType ProtoSeverType 
+        static HostType ProtoServerType 
         {
             get
             {
@@ -167,11 +167,11 @@ namespace Desktop
             {
                 if (AreSettingsEnabled())
                 {
-                    return SettingsSeverType;
+                    return SettingsServerType;
                 } 
                 if (Instance.ProtoHost != null)
                 {
-                    return ProtoSeverType;
+                    return ProtoServerType;
                 }
                 return DefaultServerType;
             }

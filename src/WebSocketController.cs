@@ -12,7 +12,7 @@ namespace Desktop
     public class WebSocketController
     {
         private const int ReconnectPeriodMs = 20000;  // e.g., 20 seconds
-        private const int HearbeatPeriodMs = 30000;   // e.g., 30 seconds
+        private const int HeartbeatPeriodMs = 30000;  // e.g., 30 seconds
 
         public WebSocketMessageDelegate MessageDelegate;
         public WebSocketConnectionDelegate ConnectionDelegate;
@@ -192,7 +192,7 @@ namespace Desktop
         {
             Check.MainThread();
             StopHeartbeat();
-            _heartbeatTimer = new Timer(HearbeatPeriodMs);
+            _heartbeatTimer = new Timer(HeartbeatPeriodMs);
             _heartbeatTimer.Elapsed += Heartbeat;
             _heartbeatTimer.Enabled = true;
         }
